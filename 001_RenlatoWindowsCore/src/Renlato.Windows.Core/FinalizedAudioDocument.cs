@@ -1,0 +1,3 @@
+namespace Renlato.Windows.Core;
+
+public sealed record FinalizedAudioDocument(IReadOnlyList<string> Sources, string? GameAudioReason = null);

@@ -1,0 +1,15 @@
+namespace Renlato.Windows.Platform;
+
+public enum GameMode
+{
+    Check,
+    Install,
+    Open,
+}
+
+public enum GameWindowMatch
+{
+    None,
+    One,
+    Several,
+}

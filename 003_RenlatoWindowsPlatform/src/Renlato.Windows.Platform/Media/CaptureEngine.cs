@@ -1,0 +1,7 @@
+namespace Renlato.Windows.Platform;
+
+public enum CaptureTarget
+{
+    Direct,
+    Picker,
+}

@@ -1,0 +1,3 @@
+namespace Renlato.Windows.Platform;
+
+public sealed record UploadRetryNotice(int Attempt, int Total, TimeSpan Wait);
