@@ -6,7 +6,7 @@ public static class RecordingAudio
 {
     public static JsonObject? Manifest(Renlato.Windows.Core.SessionDocument document)
     {
-        if (document.Status != Renlato.Windows.Core.SessionDocumentStatus.Finalized
+        if (document.Status != Renlato.Windows.Core.SessionDocumentStatus.Completed
             || document.AudioTracks.Count == 0) return null;
         if (document.FinalizedAudio is { } finalizedAudio)
         {

@@ -95,7 +95,7 @@ public partial class SteamGamePanel : WindowsControls.UserControl
             if (_result is null)
             {
                 CatalogNote.Text = "Selecione um título compatível antes de verificar o Steam.";
-                ShowResult(new SteamDiscoveryResult(null, SteamInstallState.NotFound, SteamIssue.NoCatalog, [], [],
+                ShowResult(new SteamDiscoveryResult(null, SteamInstallState.Missing, SteamIssue.NoCatalog, [], [],
                     SteamFreeze.None.State, Steam64.None, null, null));
                 return;
             }
@@ -161,25 +161,25 @@ public partial class SteamGamePanel : WindowsControls.UserControl
     {
         SteamStatus.Text = result.State switch
         {
-            SteamInstallState.ClientUnavailable => "Steam não detectado neste local",
-            SteamInstallState.NotFound => "Arquivos deste título não detectados",
-            SteamInstallState.Ok => "Arquivos instalados detectados",
-            SteamInstallState.Broken => "Instalação incompleta",
-            SteamInstallState.Multiple => "Mais de uma instalação encontrada",
+            SteamInstallState.SteamMissing => "Steam não detectado neste local",
+            SteamInstallState.Missing => "Arquivos deste título não detectados",
+            SteamInstallState.Installed => "Arquivos instalados detectados",
+            SteamInstallState.Incomplete => "Instalação incompleta",
+            SteamInstallState.Ambiguous => "Mais de uma instalação encontrada",
             _ => "Verificação precisa de atenção"
         };
         SteamDetail.Text = result.Issue switch
         {
-            SteamIssue.None when result.State == SteamInstallState.Ok => "Pasta e executável esperado conferem com o registro local. O cliente Steam confirma acesso e licença ao abrir.",
+            SteamIssue.None when result.State == SteamInstallState.Installed => "Pasta e executável esperado conferem com o registro local. O cliente Steam confirma acesso e licença ao abrir.",
             SteamIssue.None => "Você pode pedir a instalação pelo cliente Steam; ele tratará a licença e o download.",
-            SteamIssue.NoClient => "Selecione a pasta Steam ou instale o cliente pelo site oficial.",
-            SteamIssue.InvalidClient => "A pasta selecionada não contém um cliente Steam completo.",
-            SteamIssue.Downloading => "Os contadores locais ainda indicam arquivos pendentes. Confira a instalação no Steam.",
-            SteamIssue.LaunchConfigurationUnknown => "O executável esperado ainda precisa ser confirmado pela configuração do teste. Nenhum arquivo foi adivinhado.",
-            SteamIssue.MissingExecutable or SteamIssue.MissingContent => "O registro existe, mas faltam os arquivos esperados. Confira ou repare a instalação no Steam.",
-            SteamIssue.ManifestUnreadable or SteamIssue.Permission => "Não foi possível ler os metadados com as permissões atuais. Isso não significa que o jogo esteja ausente.",
-            SteamIssue.PathIdentity => "O local não pôde ser confirmado com segurança. Use uma pasta local sem redirecionamentos.",
-            SteamIssue.ConflictingManifests => "Há registros deste título em mais de uma biblioteca. Confira os locais no Steam antes de continuar.",
+            SteamIssue.ClientNotFound => "Selecione a pasta Steam ou instale o cliente pelo site oficial.",
+            SteamIssue.ClientIncomplete => "A pasta selecionada não contém um cliente Steam completo.",
+            SteamIssue.PendingTransfer => "Os contadores locais ainda indicam arquivos pendentes. Confira a instalação no Steam.",
+            SteamIssue.ExecutableUnverified => "O executável esperado ainda precisa ser confirmado pela configuração do teste. Nenhum arquivo foi adivinhado.",
+            SteamIssue.ExecutableMissing or SteamIssue.InstallFolderMissing => "O registro existe, mas faltam os arquivos esperados. Confira ou repare a instalação no Steam.",
+            SteamIssue.ReadFailed or SteamIssue.AccessDenied => "Não foi possível ler os metadados com as permissões atuais. Isso não significa que o jogo esteja ausente.",
+            SteamIssue.UnsafePath => "O local não pôde ser confirmado com segurança. Use uma pasta local sem redirecionamentos.",
+            SteamIssue.DuplicateManifests => "Há registros deste título em mais de uma biblioteca. Confira os locais no Steam antes de continuar.",
             _ => "Os metadados estão ausentes, inconsistentes ou não reconhecidos. Confira o Steam; nenhuma instalação será presumida."
         };
     }

@@ -80,7 +80,7 @@ internal sealed class PlayerRecorder
             return;
         _microphoneDeviceId = id;
         await microphone.SwitchAsync(id);
-        if (_notice == RecorderNotice.MicSilent) _notice = RecorderNotice.None;
+        if (_notice == RecorderNotice.MicrophoneSilent) _notice = RecorderNotice.None;
         if (!_finalizing && ReferenceEquals(_microphone, microphone) && Phase != RecorderPhase.Idle)
             WriteDocument(_paused ? SessionDocumentStatus.Paused : SessionDocumentStatus.Recording, null);
     }
@@ -115,7 +115,7 @@ internal sealed class PlayerRecorder
             var item = await picker.PickSingleItemAsync();
             if (item is null) return PickResult.Cancelled;
             var result = WindowCaptureTarget.ResolveProcess(item, owner, out var processId, out var window);
-            if (result != WindowTargetResult.Success) return PickResult.Unclear;
+            if (result != WindowTargetResolution.Resolved) return PickResult.Unclear;
             if (!confirmWindow(item.DisplayName)) return PickResult.Cancelled;
             if (!WindowCaptureTarget.IsCurrent(window, processId)) return PickResult.Failed;
             _item = WindowCaptureTarget.CreateForWindow(window);
@@ -158,11 +158,11 @@ internal sealed class PlayerRecorder
     }
 
     public bool IsGameOpen(IReadOnlyCollection<string> executables)
-        => FindGameWindow(executables).Match == GameWindowMatch.Exact;
+        => FindGameWindow(executables).Match == GameWindowMatch.One;
 
     private GameWindowResult FindGameWindow(IReadOnlyCollection<string> executables)
     {
-        if (executables.Count == 0) return new(GameWindowMatch.NotFound, null);
+        if (executables.Count == 0) return new(GameWindowMatch.None, null);
         var owner = new WindowInteropHelper(_owner).Handle;
         return GameWindowPolicy.Find(executables, WindowCaptureTarget.Enumerate(owner), (uint)Environment.ProcessId);
     }
@@ -184,7 +184,7 @@ internal sealed class PlayerRecorder
         }
         catch
         {
-            await FinalizeAsync(_closing ? SessionEndReason.ApplicationClosed : SessionEndReason.Failed, true);
+            await FinalizeAsync(_closing ? SessionEndReason.ProcessInterrupted : SessionEndReason.CaptureFailure, true);
             throw;
         }
         finally
@@ -262,7 +262,7 @@ internal sealed class PlayerRecorder
         if (_timeline is null || _clock is null || _encoder is null || _document is null || _finalizing) return;
         if (_paused && _pauseLimit.Expired)
         {
-            await FinalizeAsync(SessionEndReason.PauseLimitReached, false);
+            await FinalizeAsync(SessionEndReason.PauseTimeout, false);
             return;
         }
         if (_automaticPaused) { _automaticPaused = false; Publish(); return; }
@@ -283,10 +283,10 @@ internal sealed class PlayerRecorder
 
     private async Task<bool> PauseCoreAsync()
     {
-        if (_clock!.MaximumReached) { await FinalizeAsync(SessionEndReason.RecordingLimitReached, false); return true; }
+        if (_clock!.MaximumReached) { await FinalizeAsync(SessionEndReason.GraceExpired, false); return true; }
         var update = _timeline!.Pause(TimelineNow);
         Signals(update);
-        if (update.Signals.Contains(SessionSignal.RequiredExpired)) { await FinalizeAsync(SessionEndReason.RecordingLimitReached, false); return true; }
+        if (update.Signals.Contains(SessionSignal.GraceExpired)) { await FinalizeAsync(SessionEndReason.GraceExpired, false); return true; }
         _encoder!.Pause();
         _pauseCount++;
         _pausedFor.Start();
@@ -306,7 +306,7 @@ internal sealed class PlayerRecorder
     public Task FinishAsync()
     {
         if (!CanFinish) return Task.CompletedTask;
-        return FinalizeAsync(SessionEndReason.RecordingLimitReached, false);
+        return FinalizeAsync(SessionEndReason.UserStop, false);
     }
 
     public async Task CloseAsync()
@@ -315,17 +315,17 @@ internal sealed class PlayerRecorder
         _clock?.Stop();
         _operation.CancelStartup();
         if (!_operation.HasWork && _encoder is null) return;
-        await FinalizeAsync(SessionEndReason.ApplicationClosed, true);
+        await FinalizeAsync(SessionEndReason.ProcessInterrupted, true);
     }
 
     private async Task TickAsync()
     {
         if (_timeline is null || _clock is null || _encoder is null || _finalizing) return;
         {
-            if (_clock.MaximumReached) { await FinalizeAsync(SessionEndReason.RecordingLimitReached, false); return; }
-            if (_gameAudio?.Failed == true || _microphone?.Failed == true) { await FinalizeAsync(SessionEndReason.Failed, true); return; }
-            if (_encoder.TargetResized) { await FinalizeAsync(SessionEndReason.TargetResized, true); return; }
-            if (_encoder.TargetClosed) { await FinalizeAsync(SessionEndReason.TargetClosed, true); return; }
+            if (_clock.MaximumReached) { await FinalizeAsync(SessionEndReason.GraceExpired, false); return; }
+            if (_gameAudio?.Failed == true || _microphone?.Failed == true) { await FinalizeAsync(SessionEndReason.CaptureFailure, true); return; }
+            if (_encoder.TargetResized) { await FinalizeAsync(SessionEndReason.CaptureTargetResized, true); return; }
+            if (_encoder.TargetClosed) { await FinalizeAsync(SessionEndReason.CaptureTargetClosed, true); return; }
             if (_microphone is not null && _document?.MicrophoneHistory.Count != _microphone.History.Count)
                 WriteDocument(_paused ? SessionDocumentStatus.Paused : SessionDocumentStatus.Recording, null);
             if (_microphoneDeviceId is not null && _microphone is not null && _clock.ActiveElapsed >= TimeSpan.FromSeconds(20) && _microphone.SignalFrames == 0)
@@ -334,7 +334,7 @@ internal sealed class PlayerRecorder
                 if (!_micWarned) Alert("rec_mic_silent");
                 _micWarned = true;
             }
-            if (_paused && _pauseLimit.Expired) { await FinalizeAsync(SessionEndReason.PauseLimitReached, false); return; }
+            if (_paused && _pauseLimit.Expired) { await FinalizeAsync(SessionEndReason.PauseTimeout, false); return; }
             var foreground = WindowCaptureTarget.IsForeground(_window);
             if (!_paused && !foreground)
             {
@@ -347,13 +347,13 @@ internal sealed class PlayerRecorder
                 ResumeCore();
                 WriteDocument(SessionDocumentStatus.Recording, null);
             }
-            if (_encoder.Completion.IsCompleted && _timeline.Phase is SessionPhase.Recording or SessionPhase.PausedManual or SessionPhase.PausedAutomatic or SessionPhase.AftermathRemaining)
-            { await FinalizeAsync(_encoder.DeadlineReached ? Renlato.Windows.Core.SessionEndReason.RecordingLimitReached : _encoder.TargetClosed ? Renlato.Windows.Core.SessionEndReason.TargetClosed : Renlato.Windows.Core.SessionEndReason.Failed, !_encoder.DeadlineReached); return; }
+            if (_encoder.Completion.IsCompleted && _timeline.Phase is SessionPhase.Recording or SessionPhase.Paused or SessionPhase.GracePaused or SessionPhase.Grace)
+            { await FinalizeAsync(_encoder.DeadlineReached ? Renlato.Windows.Core.SessionEndReason.GraceExpired : _encoder.TargetClosed ? Renlato.Windows.Core.SessionEndReason.CaptureTargetClosed : Renlato.Windows.Core.SessionEndReason.CaptureFailure, !_encoder.DeadlineReached); return; }
             var update = _timeline.Tick(TimelineNow);
             Signals(update);
-            if (update.Signals.Contains(SessionSignal.RequiredExpired))
+            if (update.Signals.Contains(SessionSignal.GraceExpired))
             {
-                await FinalizeAsync(SessionEndReason.RecordingLimitReached, false);
+                await FinalizeAsync(SessionEndReason.GraceExpired, false);
                 return;
             }
             Publish();
@@ -372,13 +372,13 @@ internal sealed class PlayerRecorder
 
     private void Signals(TimelineUpdate update)
     {
-        if (update.Signals.Contains(SessionSignal.MinuteWarning) && !_warnedMinute)
+        if (update.Signals.Contains(SessionSignal.WarningOneMinute) && !_warnedMinute)
         {
             _warnedMinute = true;
-            _notice = RecorderNotice.MinuteWarning;
+            _notice = RecorderNotice.WarningOneMinute;
             Alert("rec_warn_minute");
         }
-        if (update.Signals.Contains(SessionSignal.BonusStarted) && !_extraShown)
+        if (update.Signals.Contains(SessionSignal.GraceStarted) && !_extraShown)
         {
             _extraShown = true;
             _notice = RecorderNotice.ExtraTime;
@@ -414,7 +414,7 @@ internal sealed class PlayerRecorder
         _pauseLimit.Clear(); Publish();
         WriteDocument(SessionDocumentStatus.Finalizing, null);
         CaptureEnd capture = CaptureEnd.Requested;
-        var preparationOnly = _timeline?.Phase == SessionPhase.NotStarted;
+        var preparationOnly = _timeline?.Phase == SessionPhase.Idle;
         var saved = false;
         var terminalReason = reason;
         var cleanupFailed = false;
@@ -460,11 +460,12 @@ internal sealed class PlayerRecorder
                 var clean = !interrupted
                     && _gameAudio?.Failed != true && _microphone?.Failed != true
                     && capture is not (CaptureEnd.TargetClosed or CaptureEnd.TargetResized or CaptureEnd.EncoderFailed);
-                terminalReason = capture switch { CaptureEnd.TargetClosed => Renlato.Windows.Core.SessionEndReason.TargetClosed, CaptureEnd.TargetResized => Renlato.Windows.Core.SessionEndReason.TargetResized, CaptureEnd.EncoderFailed => Renlato.Windows.Core.SessionEndReason.Failed, _ => reason };
+                terminalReason = capture switch { CaptureEnd.TargetClosed => Renlato.Windows.Core.SessionEndReason.CaptureTargetClosed, CaptureEnd.TargetResized => Renlato.Windows.Core.SessionEndReason.CaptureTargetResized, CaptureEnd.EncoderFailed => Renlato.Windows.Core.SessionEndReason.CaptureFailure, _ => reason };
                 if (_gameAudio?.Failed == true || _microphone?.Failed == true)
-                    terminalReason = Renlato.Windows.Core.SessionEndReason.Failed;
+                    terminalReason = Renlato.Windows.Core.SessionEndReason.CaptureFailure;
                 saved = clean && WriteDocument(SessionDocumentStatus.Completed, terminalReason);
-                if (!clean) WriteDocument(SessionDocumentStatus.Failed, terminalReason);
+                if (clean && !saved) terminalReason = Renlato.Windows.Core.SessionEndReason.SaveFailed;
+                if (!clean) WriteDocument(SessionDocumentStatus.Interrupted, terminalReason);
                 if (saved) UpdateDelivery();
                 async Task Finalize(IsolatedAudioCapture? audio, string source, string stem)
                 {
@@ -478,8 +479,8 @@ internal sealed class PlayerRecorder
             {
                 saved = false;
                 PermissionFailed |= AdministratorRetry.IsPermission(captureOrFinalizeError);
-                WriteDocument(SessionDocumentStatus.Failed, Renlato.Windows.Core.SessionEndReason.Failed);
-                terminalReason = Renlato.Windows.Core.SessionEndReason.Failed;
+                WriteDocument(SessionDocumentStatus.Interrupted, Renlato.Windows.Core.SessionEndReason.CaptureFailure);
+                terminalReason = Renlato.Windows.Core.SessionEndReason.CaptureFailure;
             }
         }
         catch (Exception error)
@@ -504,7 +505,7 @@ internal sealed class PlayerRecorder
         if (cleanupFailed)
         {
             saved = false;
-            WriteDocument(SessionDocumentStatus.Failed, Renlato.Windows.Core.SessionEndReason.Failed);
+            WriteDocument(SessionDocumentStatus.Interrupted, Renlato.Windows.Core.SessionEndReason.CaptureFailure);
         }
         _timer.Stop(); _finalizing = false; _item = null; _processId = null; _window = IntPtr.Zero;
         var dir = _artifacts?.SessionDirectory ?? "";

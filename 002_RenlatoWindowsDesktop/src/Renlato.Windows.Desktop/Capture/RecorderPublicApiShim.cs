@@ -31,5 +31,5 @@ internal sealed record RecorderResult(string SessionDirectory, bool ReadyToSend,
 /// <param name="AttemptRestarted">前の記録を引き継がずに始めるか</param>
 /// <param name="DeleteAtUnixMs">録画データを削除する予定の時刻</param>
 /// <param name="ServerTimeUnixMs">サーバーで確認した現在時刻</param>
-internal sealed record RecordingScope(string ParticipationId, string RecordingContextId,
+internal sealed record RecordingScope(string ParticipationId, string? RecordingContextId,
     bool AttemptRestarted, long DeleteAtUnixMs = 0, long ServerTimeUnixMs = 0);

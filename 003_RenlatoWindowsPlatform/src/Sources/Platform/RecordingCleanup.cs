@@ -89,7 +89,7 @@ public sealed class RecordingCleanup(string sessionsRoot)
                 if (!Directory.EnumerateFileSystemEntries(directory).Any(path => !Retained.Contains(Path.GetFileName(path)))) continue;
                 var document = DeliveryStore.ReadDocument(directory);
                 if (document is null) continue;
-                var abandoned = document.Status != SessionDocumentStatus.Closed && DateTimeOffset.UtcNow - document.UpdatedAtUtc >= UnfinishedMinAge;
+                var abandoned = document.Status != SessionDocumentStatus.Completed && DateTimeOffset.FromUnixTimeMilliseconds(now) - document.UpdatedAtUtc >= UnfinishedMinAge;
                 var expired = record.DeleteDue(now);
                 if (record.ClosedByServer || expired || abandoned) found.Add(directory);
             }

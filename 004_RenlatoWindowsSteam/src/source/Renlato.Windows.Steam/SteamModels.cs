@@ -42,6 +42,8 @@ public enum SteamIssue
     DuplicateManifests,
     /// <summary>A selected manifest installdir belongs to another app.</summary>
     WrongAppId,
+    /// <summary>No catalog title was selected to look for.</summary>
+    NoCatalog,
 }
 
 /// <summary>Requestable application action.</summary>

@@ -73,7 +73,7 @@ public partial class MainWindow : Window
         var activity = RecorderActivity.Idle;
         if (_closingRequested)
         {
-            activity = RecorderActivity.Failed;
+            activity = RecorderActivity.Closing;
         }
         else if (_finalizing)
         {
@@ -89,11 +89,11 @@ public partial class MainWindow : Window
         }
         else if (_automaticPaused)
         {
-            activity = RecorderActivity.AutoPaused;
+            activity = RecorderActivity.PausedAutomatic;
         }
         else if (_paused)
         {
-            activity = RecorderActivity.ManualPaused;
+            activity = RecorderActivity.PausedManual;
         }
         else
         {
@@ -227,14 +227,14 @@ public partial class MainWindow : Window
         }
         catch (OperationCanceledException) when (_closingRequested)
         {
-            await FinalizeAsync(SessionEndReason.ApplicationClosed, true);
+            await FinalizeAsync(SessionEndReason.ProcessInterrupted, true);
             return;
         }
         catch (Exception error)
         {
             await FinalizeAsync(_closingRequested
-                    ? SessionEndReason.ApplicationClosed
-                    : SessionEndReason.EncoderFailed,
+                    ? SessionEndReason.ProcessInterrupted
+                    : SessionEndReason.CaptureFailure,
                 true);
             if (!_closingRequested)
                 SelectionStatus.Text = $"A gravação não pôde ser iniciada (0x{error.HResult:X8}); arquivo local preservado.";
@@ -338,9 +338,9 @@ public partial class MainWindow : Window
         {
             var update = _timeline.Pause(_sessionClock.WallElapsed);
             NotifySignals(update);
-            if (update.Signals.Contains(SessionSignal.DeadlineReached))
+            if (update.Signals.Contains(SessionSignal.GraceExpired))
             {
-                await FinalizeAsync(SessionEndReason.Completed, false);
+                await FinalizeAsync(SessionEndReason.GraceExpired, false);
                 return;
             }
             _encoder.Pause();
@@ -365,9 +365,9 @@ public partial class MainWindow : Window
     async void Stop_Click(object sender, RoutedEventArgs e)
     {
         if (_timeline is null || _sessionClock is null) return;
-        var reason = _timeline.Stop(_sessionClock.WallElapsed).Signals.Contains(SessionSignal.DeadlineReached)
-            ? SessionEndReason.Completed
-            : SessionEndReason.UserStopped;
+        var reason = _timeline.Stop(_sessionClock.WallElapsed).Signals.Contains(SessionSignal.GraceExpired)
+            ? SessionEndReason.GraceExpired
+            : SessionEndReason.UserStop;
         await FinalizeAsync(reason, false);
     }
 
@@ -376,11 +376,11 @@ public partial class MainWindow : Window
         if (_timeline is null || _sessionClock is null || _encoder is null || _finalizing) return;
         if (_gameAudio?.Failed == true || _microphone?.Failed == true)
         {
-            await FinalizeAsync(SessionEndReason.EncoderFailed, true);
+            await FinalizeAsync(SessionEndReason.CaptureFailure, true);
             return;
         }
-        if (_encoder.TargetResized) { await FinalizeAsync(SessionEndReason.WindowResized, true); return; }
-        if (_encoder.TargetClosed) { await FinalizeAsync(SessionEndReason.WindowClosed, true); return; }
+        if (_encoder.TargetResized) { await FinalizeAsync(SessionEndReason.CaptureTargetResized, true); return; }
+        if (_encoder.TargetClosed) { await FinalizeAsync(SessionEndReason.CaptureTargetClosed, true); return; }
         if (_microphone is not null
             && _sessionClock.ActiveElapsed >= TimeSpan.FromSeconds(20)
             && _microphone.SignalFrames == 0)
@@ -397,9 +397,9 @@ public partial class MainWindow : Window
         {
             var update = _timeline.Pause(_sessionClock.WallElapsed);
             NotifySignals(update);
-            if (update.Signals.Contains(SessionSignal.DeadlineReached))
+            if (update.Signals.Contains(SessionSignal.GraceExpired))
             {
-                await FinalizeAsync(SessionEndReason.Completed, false);
+                await FinalizeAsync(SessionEndReason.GraceExpired, false);
                 return;
             }
             _encoder.Pause();
@@ -419,10 +419,10 @@ public partial class MainWindow : Window
             SelectionStatus.Text = "Gravando vídeo da janela selecionada";
             WriteDocument(SessionDocumentStatus.Recording);
         }
-        if (_encoder.Completion.IsCompleted && _timeline.Phase is SessionPhase.Completed or SessionPhase.Failed or SessionPhase.Interrupted or SessionPhase.Stopped)
+        if (_encoder.Completion.IsCompleted && _timeline.Phase is SessionPhase.Recording or SessionPhase.Paused or SessionPhase.Grace or SessionPhase.GracePaused)
         {
-            await FinalizeAsync(_encoder.DeadlineReached ? SessionEndReason.Completed
-                : _encoder.TargetClosed ? SessionEndReason.WindowClosed : SessionEndReason.EncoderFailed,
+            await FinalizeAsync(_encoder.DeadlineReached ? SessionEndReason.GraceExpired
+                : _encoder.TargetClosed ? SessionEndReason.CaptureTargetClosed : SessionEndReason.CaptureFailure,
                 !_encoder.DeadlineReached);
             return;
         }
@@ -430,19 +430,19 @@ public partial class MainWindow : Window
         NotifySignals(tick);
         UpdatePresence();
         SelectionSize.Text = $"Tempo gravado: {tick.RecordedDuration:hh\\:mm\\:ss}.";
-        if (tick.Signals.Contains(SessionSignal.DeadlineReached))
-            await FinalizeAsync(SessionEndReason.Completed, false);
+        if (tick.Signals.Contains(SessionSignal.GraceExpired))
+            await FinalizeAsync(SessionEndReason.GraceExpired, false);
     }
 
     void NotifySignals(TimelineUpdate update)
     {
-        if (update.Signals.Contains(SessionSignal.Warning5MinutesRemaining))
+        if (update.Signals.Contains(SessionSignal.WarningOneMinute))
         {
             SelectionStatus.Text = "Falta 1 minuto para o fim do tempo normal.";
             if (OptionalNotifications.IsChecked == true)
                 Renlato.Windows.Desktop.Capture.SessionNotification.Show(new System.Windows.Interop.WindowInteropHelper(this).Handle, true, true);
         }
-        if (update.Signals.Contains(SessionSignal.NormalDurationReached))
+        if (update.Signals.Contains(SessionSignal.GraceStarted))
         {
             SelectionStatus.Text = "O tempo normal terminou; a gravação continua por mais 5 minutos.";
             if (OptionalNotifications.IsChecked == true)
@@ -538,19 +538,19 @@ public partial class MainWindow : Window
                 || captureEnd is CaptureEnd.TargetClosed or CaptureEnd.TargetResized or CaptureEnd.EncoderFailed;
             var effectiveEnd = captureEnd switch
             {
-                CaptureEnd.TargetClosed => SessionEndReason.WindowClosed,
-                CaptureEnd.TargetResized => SessionEndReason.WindowResized,
-                CaptureEnd.EncoderFailed => SessionEndReason.EncoderFailed,
+                CaptureEnd.TargetClosed => SessionEndReason.CaptureTargetClosed,
+                CaptureEnd.TargetResized => SessionEndReason.CaptureTargetResized,
+                CaptureEnd.EncoderFailed => SessionEndReason.CaptureFailure,
                 _ => reason,
             };
             if (_gameAudio?.Failed == true || _microphone?.Failed == true)
-                effectiveEnd = SessionEndReason.EncoderFailed;
+                effectiveEnd = SessionEndReason.CaptureFailure;
             if (WriteDocument(hadCaptureFailure ? SessionDocumentStatus.Interrupted : SessionDocumentStatus.Completed, effectiveEnd))
             {
                 SelectionStatus.Text = hadCaptureFailure
                     ? "A captura foi interrompida; os arquivos locais foram mantidos."
                     : "MP4 local encerrado; valide a reprodução antes de compartilhar.";
-                if (reason == SessionEndReason.Completed)
+                if (reason == SessionEndReason.GraceExpired)
                 {
                     WindowState = WindowState.Normal;
                     Activate();
@@ -565,7 +565,7 @@ public partial class MainWindow : Window
         }
         catch
         {
-            WriteDocument(SessionDocumentStatus.Interrupted, SessionEndReason.EncoderFailed);
+            WriteDocument(SessionDocumentStatus.Interrupted, SessionEndReason.CaptureFailure);
             SelectionStatus.Text = "A finalização falhou; os arquivos locais foram mantidos.";
         }
         finally
@@ -583,7 +583,7 @@ public partial class MainWindow : Window
             _direct3DDevice = null;
             if (cleanupFailed)
             {
-                WriteDocument(SessionDocumentStatus.Interrupted, SessionEndReason.EncoderFailed);
+                WriteDocument(SessionDocumentStatus.Interrupted, SessionEndReason.CaptureFailure);
                 SelectionStatus.Text = "A liberação da captura falhou; arquivos locais preservados e sessão marcada como interrompida.";
             }
             _clockTimer.Stop();
@@ -630,7 +630,7 @@ public partial class MainWindow : Window
 
     async Task CompleteCloseAsync()
     {
-        await FinalizeAsync(SessionEndReason.ApplicationClosed, true);
+        await FinalizeAsync(SessionEndReason.ProcessInterrupted, true);
         await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
         _allowClose = true;
         Close();

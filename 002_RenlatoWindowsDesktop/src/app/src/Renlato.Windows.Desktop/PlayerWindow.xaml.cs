@@ -56,7 +56,7 @@ public partial class PlayerWindow
         if (options.Endpoint.IsFixture) root = Path.Combine(AppContext.BaseDirectory, "fixture-data");
         else if (options.Endpoint.IsDev) root = DevData.Folder();
         _languagePath = Path.Combine(root, "language-choice");
-        new PlayerWindowPlacement(this, _languagePath);
+        new PlayerWindowPlacement(this, Path.Combine(root, "window-placement"));
         _alertPath = Path.Combine(root, "alert-choice");
         _lang = options.LanguageOverride ? options.Language : LanguageChoice.Read(_languagePath) ?? options.Language;
         var sessions = Path.Combine(root, "Sessions");
@@ -258,11 +258,11 @@ public partial class PlayerWindow
         Heading.Text = L("un_title");
         Body.Text = L(PlayerFlowPolicy.Support(_flow.View!) switch
         {
-            UnavailableReason.Laptop => "un_not_pc",
-            UnavailableReason.Replacement => "un_guided",
+            UnavailableReason.NotForPc => "un_not_pc",
+            UnavailableReason.GuidedByQa => "un_guided",
             UnavailableReason.Onboarding => "un_onboarding",
-            UnavailableReason.ExtraTime => "un_duration",
-            UnavailableReason.NoRoom => "un_capped",
+            UnavailableReason.MissingDuration => "un_duration",
+            UnavailableReason.TimeCapped => "un_capped",
             _ => "un_no_game",
         });
         Primary.Content = L("other_code");
@@ -326,7 +326,7 @@ public partial class PlayerWindow
                 if (_flow.View?.Windows?.DownloadUrl is { } url) OpenGamePage(url);
                 else await Run(() => GameActionAsync(null));
                 break;
-            case PlayerStep.Record: await _recorder.PauseResumeAsync(); break;
+            case PlayerStep.Record: await Run(_recorder.PauseResumeAsync); break;
             case PlayerStep.Done: await Run(() => _flow.RetryNotesAsync(_work.Token)); break;
         }
     }
@@ -413,7 +413,7 @@ public partial class PlayerWindow
     SteamAction? _gameAction => Stage.Mode switch
     {
         GameMode.Install => SteamAction.Install,
-        GameMode.Launch => SteamAction.Launch,
+        GameMode.Open => SteamAction.Run,
         _ => null,
     };
 
@@ -445,7 +445,7 @@ public partial class PlayerWindow
         Body.Text = L("game_license_note");
         Secondary.Visibility = Visibility.Visible;
         Secondary.Content = L("game_check_again");
-        Primary.Content = L(Stage.Mode switch { GameMode.Install => "game_install", GameMode.Launch => "game_open", _ => "game_check_again" });
+        Primary.Content = L(Stage.Mode switch { GameMode.Install => "game_install", GameMode.Open => "game_open", _ => "game_check_again" });
         if (!Stage.Checked && !_busy) { Stage.Checked = true; _ = Run(() => GameActionAsync(null)); }
     }
 
@@ -482,7 +482,7 @@ public partial class PlayerWindow
         var location = SteamLocation.CurrentUser();
         var result = await Task.Run(() => _discovery.Find(game, location, _work.Token), _work.Token);
         // Run install/launch exactly once per user action, never in the repeated check path.
-        if (action is not null && ((action == SteamAction.Install && result.CanInstall) || (action == SteamAction.Launch && result.CanLaunch)))
+        if (action is not null && ((action == SteamAction.Install && result.CanInstall) || (action == SteamAction.Run && result.CanLaunch)))
         {
             try { SteamHandoff.Send(game, result, action.Value, SteamHandoff.OpenClient); }
             catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException)
@@ -491,7 +491,7 @@ public partial class PlayerWindow
                 ApplyGameResult(result, title, keepStatus: true);
                 return;
             }
-            if (action == SteamAction.Launch) { _flow.GameReady = true; Stage.Mode = GameMode.Manual; Stage.Checked = false; SetStatus(""); return; }
+            if (action == SteamAction.Run) { _flow.GameReady = true; Stage.Mode = GameMode.Check; Stage.Checked = false; SetStatus(""); return; }
             result = await WaitForInstallAsync(game, location, result);
         }
         await ApplyInstalledAsync(result, title);
@@ -507,7 +507,7 @@ public partial class PlayerWindow
         {
             await Task.Delay(TimeSpan.FromSeconds(3), _work.Token);
             last = await Task.Run(() => _discovery.Find(game, location, _work.Token), _work.Token);
-            if (last.State is not (SteamInstallState.NotInstalled or SteamInstallState.Installing)) break;
+            if (last.State is not (SteamInstallState.Missing or SteamInstallState.Incomplete)) break;
         }
         return last;
     }
@@ -520,11 +520,11 @@ public partial class PlayerWindow
 
     void ApplyGameResult(SteamDiscoveryResult result, string title, bool keepStatus = false)
     {
-        Stage.Mode = result.CanLaunch ? GameMode.Launch : result.CanInstall ? GameMode.Install : GameMode.Manual;
+        Stage.Mode = result.CanLaunch ? GameMode.Open : result.CanInstall ? GameMode.Install : GameMode.Check;
         if (!keepStatus) SetStatus(() => result.State switch
         {
-            SteamInstallState.Launchable => L("game_ready", title),
-            SteamInstallState.NotInstalled or SteamInstallState.Installing => L("game_missing", title),
+            SteamInstallState.Installed => L("game_ready", title),
+            SteamInstallState.Missing or SteamInstallState.Incomplete => L("game_missing", title),
             SteamInstallState.SteamMissing => L("game_steam_missing"),
             SteamInstallState.Ambiguous => L("game_ambiguous", title),
             _ => L("game_attention", title),
@@ -723,7 +723,7 @@ public partial class PlayerWindow
         var pick = await _recorder.PickAsync(title => MessageBox.Show(this, L("rec_confirm_window") + "\n\n" + title, L("app_title"), MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK, view.GameExecutables);
         _diag.Capture("pick", pick.ToString());
         _permissionFailed |= _recorder.PermissionFailed;
-        if (pick != Capture.PickResult.Success)
+        if (pick != Capture.PickResult.Picked)
         {
             if (pick == Capture.PickResult.Cancelled && view.Package is not null)
             {
@@ -807,9 +807,9 @@ public partial class PlayerWindow
         if (snapshot.Prior > TimeSpan.Zero) LiveTotal.Text = L("rec_total", FormatClock(snapshot.Prior + snapshot.Recorded));
         LiveNotice.Text = snapshot.Notice switch
         {
-            RecorderNotice.MinuteHandoff => L("rec_warn_minute"),
-            RecorderNotice.BonusCountdown => L("rec_extra_left", Math.Max(1, snapshot.BonusMinutesLeft)),
-            RecorderNotice.SilentMicrophone => L("rec_mic_silent"),
+            RecorderNotice.WarningOneMinute => L("rec_warn_minute"),
+            RecorderNotice.ExtraTime => L("rec_extra_left", Math.Max(1, snapshot.BonusMinutesLeft)),
+            RecorderNotice.MicrophoneSilent => L("rec_mic_silent"),
             _ when snapshot.Phase is Capture.RecorderPhase.PausedManual or Capture.RecorderPhase.PausedAutomatic => L("rec_pause_limit"),
             _ => "",
         };
@@ -844,7 +844,7 @@ public partial class PlayerWindow
         _permissionFailed |= _recorder.PermissionFailed;
         _diag.Capture("finished", result.Reason is { } r ? System.Text.Json.JsonNamingPolicy.SnakeCaseLower.ConvertName(r.ToString()) : "none");
         SaveDiagnostics(result.SessionDirectory);
-        _keepGameForContinuation = result.ReadyToSend && result.Reason == Core.SessionEndReason.UserEnded && !_closing;
+        _keepGameForContinuation = result.ReadyToSend && result.Reason == Core.SessionEndReason.PauseTimeout && !_closing;
         if (_keepGameForContinuation) _pauseClosed = true;
         else { _gameCleanup = CleanupGameAsync(); try { await _gameCleanup; _gameCleanupFailed = false; } catch (Exception) { _gameCleanupFailed = true; } _flow.GameReady = false; }
         if (_closing) return;
@@ -860,14 +860,14 @@ public partial class PlayerWindow
     void UpdatePresence()
     {
         var activity = _closing ? RecorderActivity.Closing :
-            _sendRunning ? RecorderActivity.Sending :
+            _sendRunning ? RecorderActivity.Uploading :
             _recorder.Phase switch
             {
-                Capture.RecorderPhase.Preparing => RecorderActivity.Starting,
+                Capture.RecorderPhase.Preparing => RecorderActivity.Preparing,
                 Capture.RecorderPhase.Recording => RecorderActivity.Recording,
-                Capture.RecorderPhase.PausedManual => RecorderActivity.PausedByPlayer,
-                Capture.RecorderPhase.PausedAutomatic => RecorderActivity.PausedAutomatically,
-                Capture.RecorderPhase.Finalizing => RecorderActivity.Stopping,
+                Capture.RecorderPhase.PausedManual => RecorderActivity.PausedManual,
+                Capture.RecorderPhase.PausedAutomatic => RecorderActivity.PausedAutomatic,
+                Capture.RecorderPhase.Finalizing => RecorderActivity.Finalizing,
                 _ => RecorderActivity.Idle,
             };
         _tray?.Update(activity, false);
@@ -958,7 +958,7 @@ public partial class PlayerWindow
         catch (Exception)
         {
             _sendFailed = true;
-            if (!_closing) _toasts?.Show(RecorderNotificationPolicy.Failed());
+            if (!_closing) _toasts?.Show(RecorderNotificationPolicy.Failed(null));
             throw;
         }
         }
@@ -1057,6 +1057,7 @@ public partial class PlayerWindow
         _diag.Failure(error.Code);
         _flow.HandleError(error);
         SetStatus(() => Strings.ErrorMessage(error, _lang), true);
+        if (error.Code == "upgrade_required" && !_closing && !UpdateWindow.Run(this, _lang, true)) Close();
     }
 
     void SetBusy(string message)
