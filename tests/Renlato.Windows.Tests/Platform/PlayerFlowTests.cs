@@ -80,7 +80,7 @@ public sealed class PlayerFlowTests : IAsyncLifetime
         await Assert.ThrowsAsync<PlatformException>(() => _flow.ConfirmAsync([_flow.View!.Checkboxes[0].Id], default));
         Assert.Equal(PlayerStep.Confirm, _flow.Step);
 
-        await _flow.ConfirmAsync(_flow.View.Checkboxes.Select(b => b.Id).ToList(), default);
+        await _flow.ConfirmAsync(_flow.View!.Checkboxes.Select(b => b.Id).ToList(), default);
         Assert.Equal(PlayerStep.Game, _flow.Step);
         Assert.Equal("480", _flow.Game.AppId);
     }
