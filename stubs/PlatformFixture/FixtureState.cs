@@ -51,11 +51,11 @@ public sealed class Participation(SeedPlaytest playtest)
     public bool Consented { get; set; }
     public string? RecordingContextId { get; set; }
     public List<Upload> Uploads { get; } = [];
-    public List<string> Events { get; } = [];
     public JsonObject? Receipt { get; set; }
     public JsonObject? Notes { get; set; }
     public long AcceptedActiveMs => Uploads.Where(u => u.Checksum is not null).Sum(u => u.AcceptedActiveMs);
-    public long MaxRecordingMs => Playtest.DurationMinutes * 60_000L;
+    /// <summary>The session length plus the app's 5-minute bonus.</summary>
+    public long MaxRecordingMs => (Playtest.DurationMinutes + 5) * 60_000L;
 }
 
 /// <summary>The stand-in platform's whole state, in memory: participations by access code, sessions, uploads, game zips and diagnostics.
@@ -125,7 +125,6 @@ public sealed class FixtureState
         _sessions[token] = (participation, expiresAt);
         var view = View(participation, origin);
         view["session"]!["token"] = token;
-        view["session"]!["expiresAtUnixMs"] = expiresAt.ToUnixTimeMilliseconds();
         return view;
     }
 
@@ -171,7 +170,6 @@ public sealed class FixtureState
         Open(participation);
         var kind = Text(body["kind"]);
         if (!EventKinds.Contains(kind)) throw new FixtureError(400, "invalid_request");
-        participation.Events.Add(kind);
         return [];
     }
 

@@ -8,18 +8,6 @@ namespace Renlato.Windows.Tests.Fixture;
 public sealed class PlatformApiTests
 {
     [Fact]
-    public async Task ARejectedCodeShowsTheServersText()
-    {
-        await using var server = await FixtureServer.StartAsync();
-        var api = new PlatformApi(server.Endpoint, "1.0.0", "en");
-        var rejected = await Assert.ThrowsAsync<PlatformException>(() => api.EnrollAsync("ZZ9ZZ9", "install-1", default));
-        Assert.True(rejected.IsCodeRejection);
-        Assert.Equal(("code_invalid", 404), (rejected.Code, rejected.HttpStatus));
-        Assert.Equal("This code is not valid or has expired.", Strings.ErrorMessage(rejected, "en"));
-        Assert.Null(api.SessionToken);
-    }
-
-    [Fact]
     public async Task AStorageRefusalIsStorageHttpWithItsStatus()
     {
         await using var server = await FixtureServer.StartAsync();

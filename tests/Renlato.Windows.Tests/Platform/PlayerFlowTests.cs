@@ -64,7 +64,8 @@ public sealed class PlayerFlowTests : IAsyncLifetime
     {
         var wrong = await Assert.ThrowsAsync<PlatformException>(() => _flow.EnterCodeAsync("ZZZZZ9", default));
         Assert.True(wrong.IsCodeRejection);
-        Assert.Equal("code_invalid", wrong.Code);
+        Assert.Equal(("code_invalid", 404), (wrong.Code, wrong.HttpStatus));
+        Assert.Equal("This code is not valid or has expired.", Strings.ErrorMessage(wrong, "en"));
         Assert.Equal(PlayerStep.Code, _flow.Step);
 
         await _flow.EnterCodeAsync("steam1", default);

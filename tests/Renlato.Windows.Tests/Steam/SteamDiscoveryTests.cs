@@ -78,6 +78,7 @@ public sealed class SteamDiscoveryTests : IDisposable
     [InlineData("Library", "appid 40800 StateFlags 1026 installdir Game", true, false, "Game.exe", SteamInstallState.Incomplete, SteamIssue.PendingTransfer)]
     [InlineData("Library", Installed + " BytesToDownload 100 BytesDownloaded 40", true, true, "Game.exe", SteamInstallState.Incomplete, SteamIssue.PendingTransfer)]
     [InlineData("Library", "appid 40800 StateFlags 1 installdir Game", false, false, "Game.exe", SteamInstallState.Missing, SteamIssue.None)]
+    [InlineData("Library", "appid 40800 StateFlags 6 installdir Game", true, true, "Game.exe", SteamInstallState.Installed, SteamIssue.None)]
     [InlineData("Library", "appid 40800 StateFlags 0 installdir Game", true, true, "Game.exe", SteamInstallState.NeedsAttention, SteamIssue.UnknownState)]
     [InlineData("Library", Installed, true, false, "Game.exe", SteamInstallState.NeedsAttention, SteamIssue.ExecutableMissing)]
     [InlineData("Library", Installed, false, false, "Game.exe", SteamInstallState.NeedsAttention, SteamIssue.InstallFolderMissing)]

@@ -45,7 +45,6 @@ internal static class Direct3D11Helpers
         [PreserveSig] void Enter();
         [PreserveSig] void Leave();
         [PreserveSig] int SetMultithreadProtected(int protect);
-        [PreserveSig] int GetMultithreadProtected();
     }
 
     [DllImport("d3d11.dll")]

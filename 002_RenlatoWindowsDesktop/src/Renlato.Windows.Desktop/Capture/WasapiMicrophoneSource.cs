@@ -32,9 +32,10 @@ internal sealed class WasapiMicrophoneSource : IMicrophoneSource
 
     private void OnData(ReadOnlySpan<byte> buffer, AudioClientBufferFlags flags, long devicePosition, long qpcPosition)
     {
-        // The packet started one packet length before now.
+        // WASAPI's QPC position (100-ns units, the base of CaptureClock.Now); without one, the packet started one packet length before now.
         var duration = TimeSpan.FromSeconds(buffer.Length / MicrophoneTrack.BlockAlign / (double)MicrophoneTrack.SampleRate);
-        Packet?.Invoke(buffer, (flags & AudioClientBufferFlags.Silent) != 0, CaptureClock.Now - duration);
+        var timestamp = qpcPosition > 0 ? TimeSpan.FromTicks(qpcPosition) : CaptureClock.Now - duration;
+        Packet?.Invoke(buffer, (flags & AudioClientBufferFlags.Silent) != 0, timestamp);
     }
 
     public async ValueTask DisposeAsync()

@@ -92,7 +92,6 @@ internal static class WindowCaptureTarget
     private interface IGraphicsCaptureItemInterop
     {
         nint CreateForWindow(nint window, in Guid iid);
-        nint CreateForMonitor(nint monitor, in Guid iid);
     }
 
     [StructLayout(LayoutKind.Sequential)]

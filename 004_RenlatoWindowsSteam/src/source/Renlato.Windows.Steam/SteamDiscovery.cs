@@ -44,10 +44,10 @@ public sealed class SteamLocation
 public sealed class SteamDiscovery(ISteamFiles files)
 {
     // EAppState bits of a manifest's StateFlags.
-    const ulong Uninstalled = 1, FullyInstalled = 4, AppRunning = 64;
-    // UpdateRequired, UpdateRunning/Paused/Started, Reconfiguring, Validating, AddingFiles, Preallocating,
+    const ulong Uninstalled = 1, UpdateRequired = 2, FullyInstalled = 4, AppRunning = 64;
+    // UpdateRunning/Paused/Started, Reconfiguring, Validating, AddingFiles, Preallocating,
     // Downloading, Staging, Committing, UpdateStopping.
-    const ulong Transfers = 0x2 | 0x700 | 0xFF0000;
+    const ulong Transfers = 0x700 | 0xFF0000;
 
     /// <summary>Diagnoses the game; read and parse failures become the result's issue (cancellation propagates).</summary>
     public SteamDiscoveryResult Find(SteamGame game, SteamLocation? location, CancellationToken ct)
@@ -88,11 +88,12 @@ public sealed class SteamDiscovery(ISteamFiles files)
             ulong flags = SteamVdf.Number(fields, "StateFlags");
             installDir = fields.TryGetValue("installdir", out string? dir) ? dir : throw new SteamDiscoveryException(SteamIssue.MalformedMetadata);
             if (!PlainName(installDir)) return Result(SteamInstallState.NeedsAttention, SteamIssue.UnsafePath);
-            if ((flags & Transfers) != 0 || Counter(fields, "BytesToDownload") > Counter(fields, "BytesDownloaded")
+            // An installed game with a queued update stays launchable: Steam updates it when asked to run it.
+            if ((flags & Transfers) != 0 || (flags & (UpdateRequired | FullyInstalled)) == UpdateRequired || Counter(fields, "BytesToDownload") > Counter(fields, "BytesDownloaded")
                 || Counter(fields, "BytesToStage") > Counter(fields, "BytesStaged"))
                 return Result(SteamInstallState.Incomplete, SteamIssue.PendingTransfer);
             if (flags == Uninstalled) return Result(SteamInstallState.Missing, SteamIssue.None);
-            if ((flags & ~AppRunning) != FullyInstalled) return Result(SteamInstallState.NeedsAttention, SteamIssue.UnknownState);
+            if ((flags & ~(AppRunning | UpdateRequired)) != FullyInstalled) return Result(SteamInstallState.NeedsAttention, SteamIssue.UnknownState);
 
             installFolder = Path.Combine(home!, "steamapps", "common", installDir);
             if (!files.DirectoryPresent(installFolder)) return Result(SteamInstallState.NeedsAttention, SteamIssue.InstallFolderMissing);

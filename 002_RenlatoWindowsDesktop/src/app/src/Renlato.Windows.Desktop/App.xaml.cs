@@ -70,7 +70,7 @@ public partial class App : Application
             pipe.Connect(3000);
             using var writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
             writer.WriteLine(code);
-            using var reader = new StreamReader(pipe);
+            using var reader = new StreamReader(pipe, leaveOpen: true);
             return reader.ReadLine() == "1";
         }
         catch (Exception e) when (e is IOException or TimeoutException or UnauthorizedAccessException) { return false; }
