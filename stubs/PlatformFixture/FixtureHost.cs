@@ -1,3 +1,4 @@
+// Part of the Renlato platform stand-in (see Program.cs): the real platform can't be had here.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 

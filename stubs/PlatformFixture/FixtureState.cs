@@ -1,3 +1,4 @@
+// Part of the Renlato platform stand-in (see Program.cs): the real platform can't be had here.
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
