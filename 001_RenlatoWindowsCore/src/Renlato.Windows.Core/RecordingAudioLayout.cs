@@ -1,6 +1,6 @@
 namespace Renlato.Windows.Core;
 
-/// <summary>Chooses the audio tracks muxed into recording.mp4: the microphone first, then the game when it was captured.</summary>
+/// <summary>Chooses the audio tracks muxed into recording.mp4: the microphone first, then the game when it was captured; without a microphone track, the game alone when usable.</summary>
 public static class RecordingAudioLayout
 {
     public const string Microphone = "microphone", Game = "game";
@@ -18,6 +18,8 @@ public static class RecordingAudioLayout
                 default: throw new InvalidDataException($"Unexpected audio track '{track.Source}' ({track.File}).");
             }
         }
+        if (microphone is null && game is not null)
+            return game.Status is "encoded" or "silent" ? ([game.File], new([Game])) : ([], new([], game.Status));
         if (microphone is not { Status: "encoded" or "silent" or "no_samples" })
             throw new InvalidDataException("No usable microphone track.");
         if (game is { Status: "encoded" or "silent" })

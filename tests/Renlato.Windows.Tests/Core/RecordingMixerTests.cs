@@ -22,9 +22,10 @@ public sealed class RecordingMixerTests : IDisposable
     [Theory]
     [InlineData("encoded", new[] { "recording-video.mp4", "recording.mic.m4a", "recording.game.m4a" })]
     [InlineData("failed", new[] { "recording-video.mp4", "recording.mic.m4a" })]
+    [InlineData("encoded", new[] { "recording-video.mp4", "recording.game.m4a" })]
     public async Task Mixes_the_video_with_the_microphone_first_and_the_game_when_usable(string gameStatus, string[] inputs)
     {
-        AudioTrackDocument[] tracks = [Game(gameStatus), Microphone];
+        AudioTrackDocument[] tracks = inputs.Contains(Microphone.File) ? [Game(gameStatus), Microphone] : [Game(gameStatus)];
         var finalized = await RecordingMixer.FinalizeAsync(_dir, tracks);
 
         var expected = RecordingAudioLayout.Select(tracks).FinalizedAudio;

@@ -70,9 +70,19 @@ public sealed class SessionArtifactStoreTests : IDisposable
         Assert.Equal(reason, finalized.GameAudioReason);
     }
 
+    [Theory]
+    [InlineData("silent", new[] { "recording.game.m4a" }, new[] { "game" }, null)]
+    [InlineData("no_samples", new string[0], new string[0], "no_samples")]
+    public void Audio_layout_without_a_microphone_keeps_the_game_when_usable(string game, string[] expectedFiles, string[] sources, string? reason)
+    {
+        var (files, finalized) = RecordingAudioLayout.Select([Game(game)]);
+        Assert.Equal(expectedFiles, files);
+        Assert.Equal(sources, finalized.Sources);
+        Assert.Equal(reason, finalized.GameAudioReason);
+    }
+
     public static TheoryData<AudioTrackDocument[]> Unusable => new()
     {
-        { [Game("encoded")] },
         { [Mic("failed"), Game("encoded")] },
         { [Mic(), Mic()] },
         { [Mic(file: "recording.mic.wav")] },
