@@ -32,11 +32,13 @@ public sealed class DiagnosticsUploader
         var discarded = 0;
         foreach (var pending in DiagnosticsStore.Pending(sessionsRoot, participationId, nowUnixMs).Take(MaxPerRun))
         {
-            token.ThrowIfCancellationRequested();
+            ct.ThrowIfCancellationRequested();
             byte[] bytes;
             try { bytes = await File.ReadAllBytesAsync(pending.PackagePath, token); }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException)
             { DiagnosticsStore.Discard(pending.Directory); discarded++; continue; }
+            catch (OperationCanceledException) when (limit.IsCancellationRequested && !ct.IsCancellationRequested)
+            { return new DiagnosticsUploadResult(uploaded, discarded, false); }
             if (bytes.Length > 262144 || bytes.Length == 0)
             {
                 DiagnosticsStore.Discard(pending.Directory);

@@ -49,7 +49,7 @@ public sealed class MicrophoneTests
         var wav = output.ToArray();
         Assert.Equal(2 * MicrophoneTrack.SampleRate * MicrophoneTrack.BlockAlign, wav.Length);
         Assert.Equal((0, 1000, 0, 10), (SampleAt(wav, 23_999), SampleAt(wav, 24_000), SampleAt(wav, 43_200), SampleAt(wav, 72_000)));
-        Assert.Equal((960L, 960L), (track.SignalFrames, track.CapturedFrames));
+        Assert.Equal((480L, 960L), (track.SignalFrames, track.CapturedFrames));
         Assert.Equal(
             [(0L, "none", "gap"), (0, "microphone_1", "selected"), (1000, "none", "gap"), (1000, "microphone_2", "selected"), (2000, "none", "ended")],
             track.History.Select(use => (use.OffsetMilliseconds, use.Device, use.Status)));

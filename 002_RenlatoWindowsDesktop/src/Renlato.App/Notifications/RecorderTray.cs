@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Windows;
 using Renlato.Windows.Platform;
 using Forms = System.Windows.Forms;
@@ -60,7 +61,7 @@ internal sealed class RecorderTray : IDisposable
         _icon.Visible = state.Visible;
     }
 
-    /// <summary>A plain blue square until the app has icon art.</summary>
+    /// <summary>A plain blue square until the app has icon art; its handle is not owned by the icon, so Dispose destroys it.</summary>
     static System.Drawing.Icon Placeholder()
     {
         using var bitmap = new System.Drawing.Bitmap(16, 16);
@@ -73,6 +74,10 @@ internal sealed class RecorderTray : IDisposable
         _icon.Visible = false;
         _icon.ContextMenuStrip?.Dispose();
         _icon.Dispose();
+        DestroyIcon(_art.Handle);
         _art.Dispose();
     }
+
+    [DllImport("user32.dll")]
+    static extern bool DestroyIcon(nint icon);
 }

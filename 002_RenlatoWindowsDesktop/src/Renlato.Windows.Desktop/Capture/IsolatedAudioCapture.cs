@@ -37,7 +37,7 @@ internal sealed class IsolatedAudioCapture : IAsyncDisposable
         recorder.RecordingStopped += (_, e) => { if (e.Exception is not null) lock (_sync) _failed = true; };
     }
 
-    /// <summary>Samples above the noise floor (0 means silent).</summary>
+    /// <summary>Frames with a sample above the noise floor (0 means silent).</summary>
     public long SignalFrames { get { lock (_sync) return _signal; } }
     public long CapturedFrames { get { lock (_sync) return _captured; } }
     public bool Failed { get { lock (_sync) return _failed; } }
@@ -97,8 +97,8 @@ internal sealed class IsolatedAudioCapture : IAsyncDisposable
                 var fresh = buffer.Slice(skip * BlockAlign, keep * BlockAlign);
                 _writer.Write(fresh);
                 _frames += keep;
-                for (int index = 0; index < fresh.Length; index += 2)
-                    if (Math.Abs(BinaryPrimitives.ReadInt16LittleEndian(fresh[index..])) > 64) _signal++;
+                for (int index = 0; index < fresh.Length; index += BlockAlign)
+                    if (Math.Abs(BinaryPrimitives.ReadInt16LittleEndian(fresh[index..])) > 64 || Math.Abs(BinaryPrimitives.ReadInt16LittleEndian(fresh[(index + 2)..])) > 64) _signal++;
             }
             catch { _failed = true; }
         }

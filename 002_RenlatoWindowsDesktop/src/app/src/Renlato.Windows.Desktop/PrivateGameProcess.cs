@@ -36,6 +36,7 @@ internal sealed class PrivateGameProcess(Process process, string folder)
             }
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             foreach (var p in running) await p.WaitForExitAsync(timeout.Token);
+            process.Dispose();
         }
         finally { foreach (var p in running) if (p != process) p.Dispose(); }
     }
