@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 namespace Renlato.Windows.Platform;
 
 /// <summary>
-/// Builds the planner's device context (plan.md:2007+) — the actionability
+/// Builds the planner's device context — the actionability
 /// facts a suggestion must not contradict. Every fact is optional: a machine
 /// that cannot be probed simply omits the field, which the planner and
 /// validator read as "unknown" (ADR-0036) and must never invent.
@@ -96,7 +96,7 @@ public static class DeviceSnapshot
         Probe(() =>
         {
             // device.gpu is one object; more than one distinct candidate is
-            // ambiguity, and silence beats a guess (plan.md:2012+).
+            // ambiguity, and silence beats a guess.
             var candidates = Distinct(reader.Adapters());
             if (candidates.Count == 1 && Text(candidates[0].Name, 96) is { } name)
             {
@@ -154,7 +154,7 @@ public static class DeviceSnapshot
 
     /// <summary>
     /// Control characters and the backslash out, trimmed, capped — the
-    /// privacy boundary (plan.md:2059-2070). A backslash would let a local
+    /// privacy boundary. A backslash would let a local
     /// path ride a GPU or version string, so it is refused.
     /// </summary>
     public static string? Text(string? value, int max)

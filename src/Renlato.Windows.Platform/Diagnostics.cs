@@ -3,7 +3,7 @@ using Renlato.Windows.Core;
 
 namespace Renlato.Windows.Platform;
 
-/// <summary>task-35 の診断 ZIP を、端末撤回後にも自分で送ると決めた実行の記録に保存する。</summary>
+/// <summary>診断 ZIP を、端末撤回後にも自分で送ると決めた実行の記録に保存する。</summary>
 public sealed record DiagnosticsState
 {
     /// <summary><c>1</c>。別の形式は読めたとしても送らない。</summary>

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace Renlato.Windows.Platform;
 
 /// <summary>
-/// The one collector plan.md:980 requires: owned by the app host, no
+/// The one collector: owned by the app host, no
 /// second store. Caps are the schema's (400 events, 30 exception shapes),
 /// so a full cut validates server-side.
 /// Thread-safe — screen/click/capture run on the UI thread, failures may
@@ -35,7 +35,7 @@ public sealed class DiagnosticsCollector
     }
 
     /// <summary>
-    /// plan.md:956: the value is trimmed and lower-cased; anything that is
+    /// The value is trimmed and lower-cased; anything that is
     /// not a short identifier becomes "other".
     /// </summary>
     public static string Safe(string? value)
@@ -105,13 +105,13 @@ public sealed class DiagnosticsCollector
         }
     }
 
-    /// <summary>The tray's transparency view (plan.md:1050).</summary>
+    /// <summary>The tray's transparency view.</summary>
     public DiagnosticsSnapshot Peek()
     {
         lock (_gate) return new DiagnosticsSnapshot(_events.ToList(), _exceptions.ToList(), _droppedEvents, _droppedExceptions);
     }
 
-    /// <summary>Transmission arm at cancellation (plan.md:1091, :1115-1122).</summary>
+    /// <summary>Transmission arm at cancellation.</summary>
     public DiagnosticsSnapshot Cut()
     {
         lock (_gate)

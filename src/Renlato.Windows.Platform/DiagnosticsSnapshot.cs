@@ -1,10 +1,10 @@
 namespace Renlato.Windows.Platform;
 
-/// <summary>One event (plan.md:931-955); no clock text, no file name.</summary>
+/// <summary>One event; no clock text, no file name.</summary>
 public sealed record DiagnosticEvent(long T, string Kind /* screen|click|capture|failure|timing */, string Name, string? Detail);
 
 /// <summary>
-/// One distinct exception shape (plan.md:1009-1022): the type, HRESULT, the
+/// One distinct exception shape: the type, HRESULT, the
 /// area, and the names of up to the first 20 stack frames.
 /// </summary>
 public sealed record DiagnosticException(string Type, int HResult, string Area, IReadOnlyList<string> Frames, int Count);
