@@ -41,7 +41,7 @@ public partial class PlayerWindow
     readonly DiagnosticsCollector _diag = new();
     Task _diagnosticsSave = Task.CompletedTask;
     string _diagSessionDirectory = "";
-    readonly System.Windows.Threading.DispatcherTimer _liveControls = new()
+    readonly System.Windows.Threading.DispatcherTimer _liveTimer = new()
     {
         Interval = TimeSpan.FromSeconds(1),
     };
@@ -75,8 +75,8 @@ public partial class PlayerWindow
         Microphone.SoundDetectedChanged += () => { if (_flow.Step == PlayerStep.Record && _recorder.Phase == Capture.RecorderPhase.Idle) Primary.IsEnabled = StartAllowed; };
         _recorder.Changed += OnRecorderChanged;
         _recorder.Finished += OnRecorderFinished;
-        _liveControls.Tick += (_, _) => { if (!_closing && _flow.Step == PlayerStep.Record) UpdateLive(_recorder.Snapshot); };
-        Closed += (_, _) => _liveControls.Stop();
+        _liveTimer.Tick += (_, _) => { if (!_closing && _flow.Step == PlayerStep.Record) UpdateLive(_recorder.Snapshot); };
+        Closed += (_, _) => _liveTimer.Stop();
         _dev = options.Endpoint.IsDev;
         Title = AppTitleText();
         AppTitle.Text = AppTitleText();
@@ -305,7 +305,7 @@ public partial class PlayerWindow
         {
             case PlayerStep.Code: await Run(EnterCodeAsync); break;
             case PlayerStep.Confirm: await Run(ConfirmAsync); break;
-            case PlayerStep.Game: await Run(() => GameActionAsync(_gameAction)); break;
+            case PlayerStep.Game: await Run(() => GameActionAsync(GameAction)); break;
             case PlayerStep.Record:
                 if (_recorder.Phase == Capture.RecorderPhase.Idle && StartAllowed) await Run(StartRecordingAsync);
                 else if (_recorder.CanFinish) await Run(_recorder.FinishAsync);
@@ -410,7 +410,7 @@ public partial class PlayerWindow
 
     GameStage Stage => _flow.Game;
 
-    SteamAction? _gameAction => Stage.Mode switch
+    SteamAction? GameAction => Stage.Mode switch
     {
         GameMode.Install => SteamAction.Install,
         GameMode.Open => SteamAction.Run,
@@ -782,8 +782,8 @@ public partial class PlayerWindow
     void OnRecorderChanged(Capture.RecorderSnapshot snapshot)
     {
         if (snapshot.Phase == Capture.RecorderPhase.Recording) _recordingEvents?.Started();
-        if (snapshot.Phase is Capture.RecorderPhase.Recording or Capture.RecorderPhase.PausedManual or Capture.RecorderPhase.PausedAutomatic) _liveControls.Start();
-        else _liveControls.Stop();
+        if (snapshot.Phase is Capture.RecorderPhase.Recording or Capture.RecorderPhase.PausedManual or Capture.RecorderPhase.PausedAutomatic) _liveTimer.Start();
+        else _liveTimer.Stop();
         UpdatePresence();
         if (_closing) return;
         if (_lastPhase != snapshot.Phase) { _lastPhase = snapshot.Phase; _diag.Capture("phase", snapshot.Phase.ToString()); }

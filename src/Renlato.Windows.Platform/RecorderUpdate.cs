@@ -30,8 +30,8 @@ public sealed class RecorderUpdate(HttpClient client)
     {
         if (Parse(current) is not var (left, leftPrerelease)
             || Parse(remote) is not var (right, rightPrerelease)) return false;
-        var version = right.CompareTo(left);
-        if (version != 0) return version > 0;
+        var comparison = right.CompareTo(left);
+        if (comparison != 0) return comparison > 0;
         if (leftPrerelease.Length == 0 || rightPrerelease.Length == 0)
             return leftPrerelease.Length != 0 && rightPrerelease.Length == 0;
         for (var index = 0; index < Math.Min(leftPrerelease.Length, rightPrerelease.Length); index++)
@@ -40,9 +40,9 @@ public sealed class RecorderUpdate(HttpClient client)
             var b = rightPrerelease[index];
             var aNumeric = a.All(char.IsAsciiDigit);
             var bNumeric = b.All(char.IsAsciiDigit);
-            version = aNumeric && bNumeric ? b.Length.CompareTo(a.Length) : aNumeric != bNumeric ? aNumeric ? 1 : -1 : 0;
-            if (version == 0) version = string.CompareOrdinal(b, a);
-            if (version != 0) return version > 0;
+            comparison = aNumeric && bNumeric ? b.Length.CompareTo(a.Length) : aNumeric != bNumeric ? aNumeric ? 1 : -1 : 0;
+            if (comparison == 0) comparison = string.CompareOrdinal(b, a);
+            if (comparison != 0) return comparison > 0;
         }
         return rightPrerelease.Length > leftPrerelease.Length;
     }

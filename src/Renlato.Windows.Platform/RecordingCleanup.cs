@@ -27,7 +27,7 @@ public sealed class RecordingCleanup(string sessionsRoot)
         return true;
     }
 
-    /// <summary>Enumerates only GUID taste sessions. An unreadable sessions root is treated as empty, never as an unsafe path.</summary>
+    /// <summary>Enumerates only GUID-named sessions. An unreadable sessions root is treated as empty, never as an unsafe path.</summary>
     private IEnumerable<string> Directories() => Directory.Exists(_root)
         ? Directory.EnumerateDirectories(_root).Where(path => Guid.TryParseExact(Path.GetFileName(path), "N", out _))
         : [];

@@ -8,7 +8,7 @@ using System.Text.Json.Nodes;
 public sealed record UploadOutcome(string UploadId, string RemoteChecksumSha256, long AcceptedActiveMs);
 
 /// <summary>Uploads a finalized video/JSONL pair as one immutable logical archive.</summary>
-/// <param name="device">Runtime-only device estimate; never persisted into the recording balance lock.</param>
+/// <param name="device">Runtime-only device estimate; never persisted into the delivery record.</param>
 public sealed class RecordingUploader(PlatformApi api, string appVersion, Func<JsonObject?>? device = null)
 {
     /// <summary>Exactly eight MiB. The final part may be smaller, but all others must match.</summary>
@@ -33,7 +33,7 @@ public sealed class RecordingUploader(PlatformApi api, string appVersion, Func<J
 
     /// <summary>Idempotent resume using server ETags for each exact part.</summary>
     /// <param name="recordingContextId">Stable per on-disk recording. A new capture of the same
-    /// (participation, plan, (session)://windows) view must use a fresh context id.</param>
+    /// view must use a fresh context id.</param>
     public async Task<UploadOutcome> UploadAsync(LocalRecording recording, string recordingContextId, Action<DeliveryRecord> persist, IProgress<int> progress, CancellationToken ct)
     {
         var size = new FileInfo(recording.VideoPath).Length;

@@ -148,10 +148,10 @@ internal sealed class PlayerRecorder
             },
             AdministratorRetry.IsPermission);
         if (captured is not (int width, int height)) return null;
-        if (created is null || found.Window is not { } game2) return null;
+        if (created is null || found.Window is not { } gameWindow) return null;
         _item = created;
-        _processId = game2.ProcessId;
-        _window = new IntPtr(game2.Handle);
+        _processId = gameWindow.ProcessId;
+        _window = new IntPtr(gameWindow.Handle);
         _width = width;
         _height = height;
         return PickResult.Picked;
