@@ -65,7 +65,7 @@ public static class DiagnosticsStore
             if (session is null) { return false; }
             var clientSessionId = Guid.ParseExact(session.SessionId, "N").ToString("D");
             var package = DiagnosticsPackager.Build(clientSessionId, appVersion, nowUnixMs,
-                hardware, snapshot, session, delivered, 262144);
+                hardware, snapshot, session, delivered, DiagnosticsPackager.MaxBytes);
             if (package is null) { return false; }
             File.WriteAllBytes(Path.Combine(sessionDirectory, PackageName), package.Bytes);
             var existing = Load(sessionDirectory);

@@ -39,7 +39,7 @@ public sealed class DiagnosticsUploader
             { DiagnosticsStore.Discard(pending.Directory); discarded++; continue; }
             catch (OperationCanceledException) when (limit.IsCancellationRequested && !ct.IsCancellationRequested)
             { return new DiagnosticsUploadResult(uploaded, discarded, false); }
-            if (bytes.Length > 262144 || bytes.Length == 0)
+            if (bytes.Length > DiagnosticsPackager.MaxBytes || bytes.Length == 0)
             {
                 DiagnosticsStore.Discard(pending.Directory);
                 discarded++;

@@ -66,7 +66,7 @@ public sealed record EnrollmentView(
         var kind = Text(json["kind"]);
         var recordedBy = Text(json["recordedBy"]);
 
-        var view = new EnrollmentView(
+        return new EnrollmentView(
             participationId,
             Text(json["state"]),
             kind is { Length: > 0 } ? kind : "playtest",
@@ -104,7 +104,6 @@ public sealed record EnrollmentView(
             ServerTimeUnixMs = ViewJson.Time(json["session"]?["serverTimeUnixMs"]),
             NotesAnswered = ViewJson.Flag(json["notes"]?["answered"], false),
         };
-        return view;
     }
 
     private static readonly System.Text.RegularExpressions.Regex Executable = new(

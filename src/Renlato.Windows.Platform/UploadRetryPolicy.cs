@@ -56,10 +56,7 @@ public static class UploadRetryPolicy
             return true;
         }
 
-        return platformError.Code.StartsWith("storage_http_", StringComparison.Ordinal)
-            ? platformError.HttpStatus >= 500
-                || platformError.HttpStatus is 408 or 429
-            : platformError.HttpStatus >= 500
-                || platformError.HttpStatus is 408 or 429;
+        return platformError.HttpStatus >= 500
+            || platformError.HttpStatus is 408 or 429;
     }
 }
