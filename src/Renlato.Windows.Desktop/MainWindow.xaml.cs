@@ -280,18 +280,16 @@ public partial class MainWindow : Window
         if (GameAudioConsent.IsChecked == true)
         {
             var audioPath = Path.Combine(_artifacts.SessionDirectory, "recording.game.wav");
-            var sessionClock = _sessionClock;
             _gameAudio = await IsolatedAudioCapture.CreateAsync(
                 audioPath,
-                sessionClock,
+                _sessionClock,
                 _selectedProcessId ?? throw new InvalidOperationException("No selected process."));
         }
         cancellationToken.ThrowIfCancellationRequested();
         if (MicrophoneConsent.IsChecked == true)
         {
             var audioPath = Path.Combine(_artifacts.SessionDirectory, "recording.mic.wav");
-            var micClock = _sessionClock;
-            _microphone = await IsolatedAudioCapture.CreateAsync(audioPath, micClock);
+            _microphone = await IsolatedAudioCapture.CreateAsync(audioPath, _sessionClock);
         }
         cancellationToken.ThrowIfCancellationRequested();
         _gameAudio?.Start();
@@ -313,7 +311,7 @@ public partial class MainWindow : Window
         StopButton.IsEnabled = true;
         SelectionStatus.Text = "Gravando vídeo da janela selecionada";
         SelectionSize.Text = $"ID local: {_document.SessionId}. Áudios autorizados em faixas separadas.";
-        Renlato.Windows.Desktop.Capture.WindowCaptureTarget.BringToForeground(_selectedWindowHandle);
+        WindowCaptureTarget.BringToForeground(_selectedWindowHandle);
         UpdatePresence();
     }
 
@@ -351,7 +349,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            Renlato.Windows.Desktop.Capture.WindowCaptureTarget.BringToForeground(_selectedWindowHandle);
+            WindowCaptureTarget.BringToForeground(_selectedWindowHandle);
             _timeline.Resume(_sessionClock.WallElapsed);
             _encoder.Resume();
             _paused = false;
@@ -387,12 +385,12 @@ public partial class MainWindow : Window
         {
             AudioStatus.Text = "Microfone sem sinal. Confira o dispositivo e o mute; sua voz pode não estar sendo gravada.";
             if (!_microphoneWarningSent && OptionalNotifications.IsChecked == true)
-                Renlato.Windows.Desktop.Capture.SessionNotification.Show(new System.Windows.Interop.WindowInteropHelper(this).Handle, true, true);
+                SessionNotification.Show(new System.Windows.Interop.WindowInteropHelper(this).Handle, true, true);
             _microphoneWarningSent = true;
         }
         else if (_microphone?.SignalFrames > 0)
             AudioStatus.Text = "Sinal do microfone detectado; confirme a clareza da voz na reprodução.";
-        var targetActive = Renlato.Windows.Desktop.Capture.WindowCaptureTarget.IsForeground(_selectedWindowHandle);
+        var targetActive = WindowCaptureTarget.IsForeground(_selectedWindowHandle);
         if (!_paused && !targetActive)
         {
             var update = _timeline.Pause(_sessionClock.WallElapsed);
@@ -440,13 +438,13 @@ public partial class MainWindow : Window
         {
             SelectionStatus.Text = "Falta 1 minuto para o fim do tempo normal.";
             if (OptionalNotifications.IsChecked == true)
-                Renlato.Windows.Desktop.Capture.SessionNotification.Show(new System.Windows.Interop.WindowInteropHelper(this).Handle, true, true);
+                SessionNotification.Show(new System.Windows.Interop.WindowInteropHelper(this).Handle, true, true);
         }
         if (update.Signals.Contains(SessionSignal.GraceStarted))
         {
             SelectionStatus.Text = "O tempo normal terminou; a gravação continua por mais 5 minutos.";
             if (OptionalNotifications.IsChecked == true)
-                Renlato.Windows.Desktop.Capture.SessionNotification.Show(new System.Windows.Interop.WindowInteropHelper(this).Handle, true, true);
+                SessionNotification.Show(new System.Windows.Interop.WindowInteropHelper(this).Handle, true, true);
         }
     }
 
@@ -484,8 +482,7 @@ public partial class MainWindow : Window
             _sessionClock?.Stop();
             if (_encoder is not null)
             {
-                var captureStop = _encoder.StopAsync();
-                captureEnd = await captureStop;
+                captureEnd = await _encoder.StopAsync();
             }
             _outputStream?.Dispose();
             _outputStream = null;
@@ -555,7 +552,7 @@ public partial class MainWindow : Window
                     WindowState = WindowState.Normal;
                     Activate();
                     if (OptionalNotifications.IsChecked == true)
-                        Renlato.Windows.Desktop.Capture.SessionNotification.Show(new System.Windows.Interop.WindowInteropHelper(this).Handle, true, true);
+                        SessionNotification.Show(new System.Windows.Interop.WindowInteropHelper(this).Handle, true, true);
                 }
             }
             else

@@ -120,7 +120,7 @@ public partial class MicrophonePanel : UserControl
         if (pickerLevel >= 0.001 || SelectedDeviceId is null) _silentSince = now;
         if (!_refreshing && !_switching)
         {
-            var candidateId = MicrophoneChoice.WithSignal(Enumerable.Where(_inputs, i => i.Id != "none")
+            var candidateId = MicrophoneChoice.WithSignal(_inputs.Where(i => i.Id != "none")
                 .Select(i => new KeyValuePair<string, double>(i.Id, i.Level)));
             if (_recording && (_unavailable?.Invoke() ?? false)) SetHint("mic_lost");
             else if (MicrophoneChoice.Suggest(now - _silentSince, pickerLevel, SelectedDeviceId, candidateId))

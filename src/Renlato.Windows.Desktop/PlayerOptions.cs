@@ -17,7 +17,7 @@ internal sealed record PlayerOptions(
         string? link = null;
         foreach (var arg in args)
         {
-            if (arg.StartsWith("renlato-playtest:", StringComparison.OrdinalIgnoreCase))
+            if (arg.StartsWith(AccessLink.Scheme, StringComparison.OrdinalIgnoreCase))
             {
                 if (link is null)
                 {

@@ -46,7 +46,7 @@ public partial class PlayerWindow
         Interval = TimeSpan.FromSeconds(1),
     };
     int _primaryBodyIndex = -1;
-    readonly List<(System.Windows.Controls.Border Border, System.Windows.Controls.TextBlock Text)> _codeCells = [];
+    readonly List<(Border Border, TextBlock Text)> _codeCells = [];
 
     internal PlayerWindow(PlayerOptions options)
     {
@@ -209,7 +209,7 @@ public partial class PlayerWindow
         DocLinks.Children.Clear();
         foreach (var doc in view.Documents.Where(d => d.Url is not null))
         {
-            var line = new System.Windows.Controls.TextBlock { Margin = new Thickness(0, 2, 0, 2), TextWrapping = TextWrapping.Wrap };
+            var line = new TextBlock { Margin = new Thickness(0, 2, 0, 2), TextWrapping = TextWrapping.Wrap };
             var link = new System.Windows.Documents.Hyperlink(new System.Windows.Documents.Run(L("confirm_read", doc.Title))) { NavigateUri = new Uri(doc.Url!), FontWeight = FontWeights.Bold };
             link.RequestNavigate += (_, e) => OpenPage(e.Uri.AbsoluteUri);
             line.Inlines.Add(link);
@@ -226,11 +226,11 @@ public partial class PlayerWindow
             check.Unchecked += (_, _) => Primary.IsEnabled = !_busy && _boxCheckBoxes.All(c => c.IsChecked == true);
             check.IsChecked = kept.Contains(box.Id);
             _boxCheckBoxes.Add(check);
-            Boxes.Children.Add(new System.Windows.Controls.Border
+            Boxes.Children.Add(new Border
             {
                 Child = check,
                 Padding = new Thickness(0, 8, 0, 8),
-                BorderBrush = (System.Windows.Media.Brush)FindResource("BoxBorderBrush"),
+                BorderBrush = (Brush)FindResource("BoxBorderBrush"),
                 BorderThickness = new Thickness(0, Boxes.Children.Count == 0 ? 0 : 1, 0, 0),
             });
         }
@@ -240,9 +240,9 @@ public partial class PlayerWindow
         Primary.IsEnabled = !_busy && _boxCheckBoxes.All(c => c.IsChecked == true);
     }
 
-    static System.Windows.Controls.TextBlock ChecklistText(string text)
+    static TextBlock ChecklistText(string text)
     {
-        var block = new System.Windows.Controls.TextBlock
+        var block = new TextBlock
         {
             TextWrapping = TextWrapping.Wrap,
             LineHeight = 22,
@@ -333,20 +333,20 @@ public partial class PlayerWindow
 
     void BuildCodeCells()
     {
-        for (var i = 0; i < 6; i++)
+        for (var i = 0; i < AccessCode.Length; i++)
         {
-            CodeCells.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
-            var text = new System.Windows.Controls.TextBlock
+            CodeCells.ColumnDefinitions.Add(new ColumnDefinition());
+            var text = new TextBlock
             {
-                FontFamily = (System.Windows.Media.FontFamily)FindResource("AppFont"),
+                FontFamily = (FontFamily)FindResource("AppFont"),
                 FontSize = 26,
                 Typography = { NumeralAlignment = FontNumeralAlignment.Tabular },
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                Foreground = (System.Windows.Media.Brush)FindResource("TextPrimaryBrush"),
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
+                Foreground = (Brush)FindResource("TextPrimaryBrush"),
             };
-            var border = new System.Windows.Controls.Border { Background = System.Windows.Media.Brushes.White, Child = text, Margin = new Thickness(i == 0 ? 0 : 6, 0, 0, 0) };
-            System.Windows.Controls.Grid.SetColumn(border, i);
+            var border = new Border { Background = Brushes.White, Child = text, Margin = new Thickness(i == 0 ? 0 : 6, 0, 0, 0) };
+            Grid.SetColumn(border, i);
             CodeCells.Children.Add(border);
             _codeCells.Add((border, text));
         }
@@ -358,18 +358,18 @@ public partial class PlayerWindow
     {
         if (_codeCells.Count == 0) return;
         var text = CodeBox.Text;
-        var focused = CodeBox.IsKeyboardFocused ? Math.Min(text.Length, 5) : -1;
+        var focused = CodeBox.IsKeyboardFocused ? Math.Min(text.Length, AccessCode.Length - 1) : -1;
         for (var i = 0; i < _codeCells.Count; i++)
         {
             _codeCells[i].Text.Text = i < text.Length ? text[i].ToString() : "";
             _codeCells[i].Border.BorderThickness = new Thickness(i == focused ? 2 : 1);
-            _codeCells[i].Border.BorderBrush = (System.Windows.Media.Brush)FindResource(i == focused ? "BrandBlueBrush" : "InputBorderBrush");
+            _codeCells[i].Border.BorderBrush = (Brush)FindResource(i == focused ? "BrandBlueBrush" : "InputBorderBrush");
         }
     }
 
     void CodeBox_FocusChanged(object sender, RoutedEventArgs e) { if (CodeBox.IsKeyboardFocused) CodeBox.CaretIndex = CodeBox.Text.Length; PaintCodeCells(); }
 
-    void CodeBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+    void CodeBox_TextChanged(object sender, TextChangedEventArgs e)
     {
         var cleaned = AccessCode.Clean(CodeBox.Text);
         if (cleaned != CodeBox.Text) { CodeBox.Text = cleaned; CodeBox.CaretIndex = cleaned.Length; }
@@ -817,7 +817,7 @@ public partial class PlayerWindow
         var pausable = snapshot.Phase is Capture.RecorderPhase.Recording or Capture.RecorderPhase.PausedManual or Capture.RecorderPhase.PausedAutomatic;
         Secondary.IsEnabled = pausable;
         if (pausable) Secondary.Style = (Style)FindResource("PrimaryAction");
-        LiveDot.Fill = (System.Windows.Media.Brush)FindResource(snapshot.Phase is Capture.RecorderPhase.Preparing or Capture.RecorderPhase.PausedManual or Capture.RecorderPhase.PausedAutomatic or Capture.RecorderPhase.Finalizing ? "PausedDotBrush" : "RecordDotBrush");
+        LiveDot.Fill = (Brush)FindResource(snapshot.Phase is Capture.RecorderPhase.Preparing or Capture.RecorderPhase.PausedManual or Capture.RecorderPhase.PausedAutomatic or Capture.RecorderPhase.Finalizing ? "PausedDotBrush" : "RecordDotBrush");
         Primary.Content = L("rec_finish");
         Primary.Visibility = snapshot.CanFinish ? Visibility.Visible : Visibility.Collapsed;
         Primary.IsEnabled = snapshot.CanFinish;
@@ -1012,7 +1012,7 @@ public partial class PlayerWindow
             NoteComment.Clear();
             foreach (var (name, (low, high)) in SessionNotes.Questions)
             {
-                var label = new System.Windows.Controls.TextBlock { Text = L("notes_" + name), Margin = new Thickness(0, 10, 0, 4), TextWrapping = TextWrapping.Wrap };
+                var label = new TextBlock { Text = L("notes_" + name), Margin = new Thickness(0, 10, 0, 4), TextWrapping = TextWrapping.Wrap };
                 var combo = new ComboBox { ItemsSource = Enumerable.Range(low, high - low + 1), MinHeight = 30 };
                 AutomationProperties.SetName(combo, label.Text);
                 combo.SelectionChanged += (_, _) => UpdateNotesButton();
@@ -1025,7 +1025,7 @@ public partial class PlayerWindow
         for (var i = 0; i < SessionNotes.Questions.Count; i++)
         {
             var name = SessionNotes.Questions.ElementAt(i).Key;
-            ((System.Windows.Controls.TextBlock)NoteQuestions.Children[i * 2]).Text = L("notes_" + name);
+            ((TextBlock)NoteQuestions.Children[i * 2]).Text = L("notes_" + name);
             AutomationProperties.SetName(_noteAnswers[name], L("notes_" + name));
         }
         Primary.Content = L("notes_send");
@@ -1085,7 +1085,7 @@ public partial class PlayerWindow
     {
         _statusText = null;
         Status.Text = text;
-        Status.Foreground = error ? System.Windows.Media.Brushes.Firebrick : System.Windows.Media.Brushes.Black;
+        Status.Foreground = error ? Brushes.Firebrick : Brushes.Black;
         if (!busy && Loader.Visibility == Visibility.Visible && !_busy) Loader.Visibility = Visibility.Collapsed;
     }
 

@@ -235,17 +235,15 @@ internal sealed class PlayerRecorder
         _clock = new CaptureClock(stop - _credit);
         _gameAudio = await IsolatedAudioCapture.CreateAsync(Path.Combine(_artifacts.SessionDirectory, "recording.game.wav"), _clock, _processId!.Value);
         token.ThrowIfCancellationRequested();
-        _microphone = new MicrophoneTrack(new WaveFileWriter(Path.Combine(_artifacts.SessionDirectory, "recording.mic.wav"), new WaveFormat(48000, 16, 2)), _clock, WasapiMicrophoneSource.OpenAsync);
+        _microphone = new MicrophoneTrack(new WaveFileWriter(Path.Combine(_artifacts.SessionDirectory, "recording.mic.wav"), new WaveFormat(MicrophoneTrack.SampleRate, 16, 2)), _clock, WasapiMicrophoneSource.OpenAsync);
         await _microphone.OpenRequiredAsync(_microphoneDeviceId);
         token.ThrowIfCancellationRequested();
         _gameAudio.Start();
         _encoder = new WgcMp4Encoder(_device, item, _clock);
         await _encoder.StartAsync(_output, 8_000_000, 30, token);
         token.ThrowIfCancellationRequested();
-        {
-            var adjusted = DeliveryStore.Load(_artifacts.SessionDirectory);
-            if (adjusted is not null) DeliveryStore.Save(_artifacts.SessionDirectory, adjusted with { CaptureWidth = _encoder.OutputWidth, CaptureHeight = _encoder.OutputHeight });
-        }
+        var adjusted = DeliveryStore.Load(_artifacts.SessionDirectory);
+        if (adjusted is not null) DeliveryStore.Save(_artifacts.SessionDirectory, adjusted with { CaptureWidth = _encoder.OutputWidth, CaptureHeight = _encoder.OutputHeight });
         _timeline.Start(TimeSpan.Zero);
         _paused = false;
         _automaticPaused = false;
@@ -321,43 +319,41 @@ internal sealed class PlayerRecorder
     private async Task TickAsync()
     {
         if (_timeline is null || _clock is null || _encoder is null || _finalizing) return;
+        if (_clock.MaximumReached) { await FinalizeAsync(SessionEndReason.GraceExpired, false); return; }
+        if (_gameAudio?.Failed == true || _microphone?.Failed == true) { await FinalizeAsync(SessionEndReason.CaptureFailure, true); return; }
+        if (_encoder.TargetResized) { await FinalizeAsync(SessionEndReason.CaptureTargetResized, true); return; }
+        if (_encoder.TargetClosed) { await FinalizeAsync(SessionEndReason.CaptureTargetClosed, true); return; }
+        if (_microphone is not null && _document?.MicrophoneHistory.Count != _microphone.History.Count)
+            WriteDocument(_paused ? SessionDocumentStatus.Paused : SessionDocumentStatus.Recording, null);
+        if (_microphoneDeviceId is not null && _microphone is not null && _clock.ActiveElapsed >= TimeSpan.FromSeconds(20) && _microphone.SignalFrames == 0)
         {
-            if (_clock.MaximumReached) { await FinalizeAsync(SessionEndReason.GraceExpired, false); return; }
-            if (_gameAudio?.Failed == true || _microphone?.Failed == true) { await FinalizeAsync(SessionEndReason.CaptureFailure, true); return; }
-            if (_encoder.TargetResized) { await FinalizeAsync(SessionEndReason.CaptureTargetResized, true); return; }
-            if (_encoder.TargetClosed) { await FinalizeAsync(SessionEndReason.CaptureTargetClosed, true); return; }
-            if (_microphone is not null && _document?.MicrophoneHistory.Count != _microphone.History.Count)
-                WriteDocument(_paused ? SessionDocumentStatus.Paused : SessionDocumentStatus.Recording, null);
-            if (_microphoneDeviceId is not null && _microphone is not null && _clock.ActiveElapsed >= TimeSpan.FromSeconds(20) && _microphone.SignalFrames == 0)
-            {
-                _notice = RecorderNotices.WithMicrophoneSilent(_notice);
-                if (!_micWarned) Alert("rec_mic_silent");
-                _micWarned = true;
-            }
-            if (_paused && _pauseLimit.Expired) { await FinalizeAsync(SessionEndReason.PauseTimeout, false); return; }
-            var foreground = WindowCaptureTarget.IsForeground(_window);
-            if (!_paused && !foreground)
-            {
-                if (await PauseCoreAsync()) return;
-                _paused = true; _automaticPaused = true;
-                WriteDocument(SessionDocumentStatus.Paused, null);
-            }
-            else if (_paused && _automaticPaused && foreground)
-            {
-                ResumeCore();
-                WriteDocument(SessionDocumentStatus.Recording, null);
-            }
-            if (_encoder.Completion.IsCompleted && _timeline.Phase is SessionPhase.Recording or SessionPhase.Paused or SessionPhase.GracePaused or SessionPhase.Grace)
-            { await FinalizeAsync(_encoder.DeadlineReached ? Renlato.Windows.Core.SessionEndReason.GraceExpired : _encoder.TargetClosed ? Renlato.Windows.Core.SessionEndReason.CaptureTargetClosed : Renlato.Windows.Core.SessionEndReason.CaptureFailure, !_encoder.DeadlineReached); return; }
-            var update = _timeline.Tick(TimelineNow);
-            Signals(update);
-            if (update.Signals.Contains(SessionSignal.GraceExpired))
-            {
-                await FinalizeAsync(SessionEndReason.GraceExpired, false);
-                return;
-            }
-            Publish();
+            _notice = RecorderNotices.WithMicrophoneSilent(_notice);
+            if (!_micWarned) Alert("rec_mic_silent");
+            _micWarned = true;
         }
+        if (_paused && _pauseLimit.Expired) { await FinalizeAsync(SessionEndReason.PauseTimeout, false); return; }
+        var foreground = WindowCaptureTarget.IsForeground(_window);
+        if (!_paused && !foreground)
+        {
+            if (await PauseCoreAsync()) return;
+            _paused = true; _automaticPaused = true;
+            WriteDocument(SessionDocumentStatus.Paused, null);
+        }
+        else if (_paused && _automaticPaused && foreground)
+        {
+            ResumeCore();
+            WriteDocument(SessionDocumentStatus.Recording, null);
+        }
+        if (_encoder.Completion.IsCompleted && _timeline.Phase is SessionPhase.Recording or SessionPhase.Paused or SessionPhase.GracePaused or SessionPhase.Grace)
+        { await FinalizeAsync(_encoder.DeadlineReached ? SessionEndReason.GraceExpired : _encoder.TargetClosed ? SessionEndReason.CaptureTargetClosed : SessionEndReason.CaptureFailure, !_encoder.DeadlineReached); return; }
+        var update = _timeline.Tick(TimelineNow);
+        Signals(update);
+        if (update.Signals.Contains(SessionSignal.GraceExpired))
+        {
+            await FinalizeAsync(SessionEndReason.GraceExpired, false);
+            return;
+        }
+        Publish();
     }
 
     private void Alert(string bodyKey)
@@ -418,7 +414,7 @@ internal sealed class PlayerRecorder
         var saved = false;
         var terminalReason = reason;
         var cleanupFailed = false;
-        object? delayed = null;
+        Exception? delayed = null;
         try
         {
             try
@@ -453,18 +449,17 @@ internal sealed class PlayerRecorder
                 if (!interrupted && capture == CaptureEnd.Requested && _artifacts is not null && _document is not null)
                 {
                     var candidate = _document with { };
-                    var finalized = await RecordingMixer.FinalizeAsync(_artifacts.SessionDirectory, tracks);
-                    candidate.FinalizedAudio = finalized;
+                    candidate.FinalizedAudio = await RecordingMixer.FinalizeAsync(_artifacts.SessionDirectory, tracks);
                     _document = candidate;
                 }
                 var clean = !interrupted
                     && _gameAudio?.Failed != true && _microphone?.Failed != true
                     && capture is not (CaptureEnd.TargetClosed or CaptureEnd.TargetResized or CaptureEnd.EncoderFailed);
-                terminalReason = capture switch { CaptureEnd.TargetClosed => Renlato.Windows.Core.SessionEndReason.CaptureTargetClosed, CaptureEnd.TargetResized => Renlato.Windows.Core.SessionEndReason.CaptureTargetResized, CaptureEnd.EncoderFailed => Renlato.Windows.Core.SessionEndReason.CaptureFailure, _ => reason };
+                terminalReason = capture switch { CaptureEnd.TargetClosed => SessionEndReason.CaptureTargetClosed, CaptureEnd.TargetResized => SessionEndReason.CaptureTargetResized, CaptureEnd.EncoderFailed => SessionEndReason.CaptureFailure, _ => reason };
                 if (_gameAudio?.Failed == true || _microphone?.Failed == true)
-                    terminalReason = Renlato.Windows.Core.SessionEndReason.CaptureFailure;
+                    terminalReason = SessionEndReason.CaptureFailure;
                 saved = clean && WriteDocument(SessionDocumentStatus.Completed, terminalReason);
-                if (clean && !saved) terminalReason = Renlato.Windows.Core.SessionEndReason.SaveFailed;
+                if (clean && !saved) terminalReason = SessionEndReason.SaveFailed;
                 if (!clean) WriteDocument(SessionDocumentStatus.Interrupted, terminalReason);
                 if (saved) UpdateDelivery();
                 async Task Finalize(IsolatedAudioCapture? audio, string source, string stem)
@@ -479,8 +474,8 @@ internal sealed class PlayerRecorder
             {
                 saved = false;
                 PermissionFailed |= AdministratorRetry.IsPermission(captureOrFinalizeError);
-                WriteDocument(SessionDocumentStatus.Interrupted, Renlato.Windows.Core.SessionEndReason.CaptureFailure);
-                terminalReason = Renlato.Windows.Core.SessionEndReason.CaptureFailure;
+                WriteDocument(SessionDocumentStatus.Interrupted, SessionEndReason.CaptureFailure);
+                terminalReason = SessionEndReason.CaptureFailure;
             }
         }
         catch (Exception error)
@@ -505,13 +500,13 @@ internal sealed class PlayerRecorder
         if (cleanupFailed)
         {
             saved = false;
-            WriteDocument(SessionDocumentStatus.Interrupted, Renlato.Windows.Core.SessionEndReason.CaptureFailure);
+            WriteDocument(SessionDocumentStatus.Interrupted, SessionEndReason.CaptureFailure);
         }
         _timer.Stop(); _finalizing = false; _item = null; _processId = null; _window = IntPtr.Zero;
         var dir = _artifacts?.SessionDirectory ?? "";
         Publish();
         Finished?.Invoke(new RecorderResult(dir, saved, terminalReason));
-        if (delayed is Exception delayedError) ExceptionDispatchInfo.Capture(delayedError).Throw();
+        if (delayed is not null) ExceptionDispatchInfo.Capture(delayed).Throw();
     }
 
     private void UpdateDelivery()
